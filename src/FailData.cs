@@ -1,0 +1,8 @@
+namespace AttendanceIndicator
+{
+    public class FailData
+    {
+        public string function = "";
+        public string error = "";
+    }
+}
