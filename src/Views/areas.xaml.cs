@@ -1,4 +1,3 @@
-using AttendanceIndicator.Models;
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;

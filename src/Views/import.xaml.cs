@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using AttendanceIndicator;
 using System.Net;
 using Xamarin.Forms.PlatformConfiguration;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using PCLCrypto;
 
 namespace AttendanceIndicator.Views
