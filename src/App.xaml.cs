@@ -224,7 +224,7 @@ namespace AttendanceIndicator
         public static void SetMainPage()
         {
             var app = Application.Current;
-            var ip = new AttendanceIndicator.Views.home();
+            ip = new AttendanceIndicator.Views.home();
             var homePage = new NavigationPage(ip)
             {
                 Title = "Home",

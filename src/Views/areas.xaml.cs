@@ -39,9 +39,9 @@ namespace AttendanceIndicator.Views
             {
                 var toggled = ((ToggledEventArgs)e).Value;
 
-                // Membership is flipped by name, not set from the switch value: a listed name is
-                // removed and an absent one added.
-                bool bAdd = true;
+                // Membership follows the switch: a name is added when switched on and absent, and
+                // removed when switched off.
+                bool bAdd = toggled;
 
                 for (int i = 0; i < App.mp.selectedAreas.Count; i++)
                 {
@@ -49,7 +49,10 @@ namespace AttendanceIndicator.Views
                     // areas.
                     if(App.mp.selectedAreas[i] == areaText.Text)
                     {
-                        App.mp.selectedAreas.RemoveAt(i);
+                        if (!toggled)
+                        {
+                            App.mp.selectedAreas.RemoveAt(i);
+                        }
                         bAdd = false;
 
                         // Only the first match is removed, so a name listed twice stays selected
@@ -84,8 +87,8 @@ namespace AttendanceIndicator.Views
                 areaText.SetBinding(Label.TextProperty, "Name");
 
                 selectedText = new Switch();
-                // The handler is attached before the binding, so it also runs for any change the
-                // binding makes to IsToggled.
+                // The handler is attached before the binding, so it also runs when the binding turns
+                // on a saved area; the label comes first in the grid so that its name is set by then.
                 selectedText.Toggled += cbAreas_SelectionChanged;
                 selectedText.SetBinding(Switch.IsToggledProperty, "Selected");
 
@@ -94,8 +97,8 @@ namespace AttendanceIndicator.Views
                 view.ColumnDefinitions.Add(new ColumnDefinition());
                 view.ColumnDefinitions.Add(new ColumnDefinition());
 
-                view.Children.Add(selectedText, 1, 0);
                 view.Children.Add(areaText, 0, 0);
+                view.Children.Add(selectedText, 1, 0);
                 View = view;
             }
         }

@@ -34,15 +34,20 @@ namespace AttendanceIndicator.Views
 
             public void cbWorkGroups_SelectionChanged(object sender, EventArgs e)
             {
-                // As on the areas page, membership is flipped by name: a listed name is removed and
-                // an absent one added.
-                bool bAdd = true;
+                var toggled = ((ToggledEventArgs)e).Value;
+
+                // Membership follows the switch: a name is added when switched on and absent, and
+                // removed when switched off.
+                bool bAdd = toggled;
 
                 for (int i = 0; i < App.mp.selectedWorkGroups.Count; i++)
                 {
                     if (App.mp.selectedWorkGroups[i] == workGroupText.Text)
                     {
-                        App.mp.selectedWorkGroups.RemoveAt(i);
+                        if (!toggled)
+                        {
+                            App.mp.selectedWorkGroups.RemoveAt(i);
+                        }
                         bAdd = false;
                         break;
                     }
@@ -72,6 +77,8 @@ namespace AttendanceIndicator.Views
                 workGroupText.SetBinding(Label.TextProperty, "Name");
 
                 selectedText = new Switch();
+                // As on the areas page, the handler also runs when the binding turns on a saved work
+                // group, after the label that comes first in the grid has its name.
                 selectedText.Toggled += cbWorkGroups_SelectionChanged;
                 selectedText.SetBinding(Switch.IsToggledProperty, "Selected");
 
@@ -80,8 +87,8 @@ namespace AttendanceIndicator.Views
                 view.ColumnDefinitions.Add(new ColumnDefinition());
                 view.ColumnDefinitions.Add(new ColumnDefinition());
 
-                view.Children.Add(selectedText, 1, 0);
                 view.Children.Add(workGroupText, 0, 0);
+                view.Children.Add(selectedText, 1, 0);
                 View = view;
             }
         }
