@@ -312,7 +312,7 @@ namespace AttendanceIndicator
 
             if (encryptedbuffer == null)
             {
-                return "";
+                return null;
             }
 
             return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(Encoding.UTF8, encryptedbuffer);

@@ -146,9 +146,9 @@ namespace AttendanceIndicator.Views
                 for (int i = 0; i < home.ip.szAreaRows.Length; i++)
                 {
                     String[] cRow = home.ip.szAreaRows[i];
-                    // A row is matched by its display name, column 1, not by ID; with duplicate
-                    // names every matching row sends its own request.
-                    if (cRow[1] == areaText.Text)
+                    // A row is matched by its ID, column 0, so only the person tapped is sent even
+                    // when two people share a name.
+                    if (cRow[0] == ((AreaDisplay)BindingContext).ID)
                     {
 
                         String szTogglePage = "0";

@@ -53,6 +53,7 @@ namespace AttendanceIndicator.Views
         public bool HandleFail()
         {
             DisplayAlert("Communications Problem", "Customer server not found", "Close");
+            tbID.IsEnabled = true;
             return true;
         }
         public bool HandleReturn(string szIn)

@@ -286,7 +286,8 @@ namespace Host
                 case Label label:
                     return "label: " + (label.FormattedText == null ? label.Text : string.Concat(label.FormattedText.Spans.Select(span => span.Text)));
                 case Entry entry:
-                    return "entry" + szName + ": " + (entry.IsPassword ? new string('*', (entry.Text ?? "").Length) : entry.Text);
+                    return "entry" + szName + ": " + (entry.IsPassword ? new string('*', (entry.Text ?? "").Length) : entry.Text)
+                        + (entry.IsEnabled ? "" : " (disabled)");
                 case Button button:
                     return "[" + button.Text + "]" + (button.IsEnabled ? "" : " (disabled)");
                 case Switch toggle:
@@ -313,7 +314,8 @@ namespace Host
             string[] parts = szRest.Split(' ', 2);
             int nRow;
             bool bRow = int.TryParse(parts[0], out nRow) && nRow > 0;
-            Entry entry = Find<Entry>(0, e => e.StyleId == parts[0]);
+            // A disabled entry takes no typing, as on a phone.
+            Entry entry = Find<Entry>(0, e => e.StyleId == parts[0] && e.IsEnabled);
             switch (words[0])
             {
                 case "tab":

@@ -119,9 +119,10 @@ namespace AttendanceIndicator.Tests
             Assert.EndsWith("list cbPresent:\n  row 1: label: Tom Brown | label: Logistics | label: Forklift | [Confirm Out]\n"
                 + "  row 2: label: Ann Lee | label: Office | label: First aider | [Confirm Out]\n", Run("tap Refresh"));
 
+            // Two people with the same name: only the one tapped is confirmed out.
             Import("2002");
-            Assert.EndsWith("list cbPresent:\n  row 1: label: Bob Stone | label: Keyholder | [Confirm Out]\n"
-                + "  row 2: label: Eve Hart | label: Agency | [Confirm Out]\n", Run("tap Refresh"));
+            Assert.EndsWith("list cbPresent:\n  row 1: label: Eve Hart | label: Agency | [Confirm Out]\n"
+                + "  row 2: label: Bob Stone | label: Relief | [Confirm Out]\n", Run("tap Refresh", "tap 1 Confirm Out"));
         }
 
         [Fact]
