@@ -457,14 +457,14 @@ namespace AttendanceIndicator
             {
                 string szFunctionCall = "http://" + m_szServer + "/GPSService/Service1.asmx/" + szFunction;
 
-                int nFirstAmp = szFunctionCall.IndexOf('?');
+                int nQuestionMark = szFunctionCall.IndexOf('?');
                 string szStart = szFunctionCall;
                 string szPost = "";
-                if (nFirstAmp != -1)
+                if (nQuestionMark != -1)
                 {
-                    szStart = szFunctionCall.Substring(0, nFirstAmp) + "IncludeProject";
-                    szPost = szFunctionCall.Substring(nFirstAmp + 1,
-                        szFunctionCall.Length - (nFirstAmp + 1)) + "&nProject=" + m_nProject.ToString();
+                    szStart = szFunctionCall.Substring(0, nQuestionMark) + "IncludeProject";
+                    szPost = szFunctionCall.Substring(nQuestionMark + 1,
+                        szFunctionCall.Length - (nQuestionMark + 1)) + "&nProject=" + m_nProject.ToString();
                 }
                 else
                 {

@@ -126,24 +126,24 @@ namespace AttendanceIndicator.Views
             try
             {
                 string szDestination = "http://ftp1.sytavan.example/RegistrationService/Customer.asmx/GetTabletSetupEx?ID=" + szCode;
-                int buildLength = szDestination.IndexOf('?');
+                int nQuestionMark = szDestination.IndexOf('?');
                 string destination = szDestination;
                 string parameters = "";
-                if (buildLength != -1)
+                if (nQuestionMark != -1)
                 {
-                    destination = szDestination.Substring(0, buildLength);
-                    parameters = szDestination.Substring(buildLength + 1, szDestination.Length - buildLength - 1);
+                    destination = szDestination.Substring(0, nQuestionMark);
+                    parameters = szDestination.Substring(nQuestionMark + 1, szDestination.Length - nQuestionMark - 1);
                 }
                 WebRequest request = WebRequest.Create(destination);
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.Method = "POST";
-                byte[] szByte = App.mp.StringToAscii(parameters);
+                byte[] bytes = App.mp.StringToAscii(parameters);
                 System.IO.Stream os = null;
                 try
                 { // send the Post
                     os = await request.GetRequestStreamAsync(); //Start the request
-                    if (szByte.Length > 0)
-                        os.Write(szByte, 0, szByte.Length);
+                    if (bytes.Length > 0)
+                        os.Write(bytes, 0, bytes.Length);
                 }
                 catch (WebException)
                 {
@@ -161,13 +161,13 @@ namespace AttendanceIndicator.Views
                 reader = new System.IO.StreamReader(dataStream);
                 string responseFromServer = reader.ReadToEnd();
                 string szGet = "";
-                int buildStart = responseFromServer.IndexOf(";;;", 0);
-                if (buildStart != -1)
+                int nPosStart = responseFromServer.IndexOf(";;;", 0);
+                if (nPosStart != -1)
                 {
-                    int buildFinish = responseFromServer.IndexOf(";;;", buildStart + 3);
-                    if (buildFinish != -1)
+                    int nPosEnd = responseFromServer.IndexOf(";;;", nPosStart + 3);
+                    if (nPosEnd != -1)
                     {
-                        szGet = responseFromServer.Substring(buildStart + 3, buildFinish - buildStart - 3);
+                        szGet = responseFromServer.Substring(nPosStart + 3, nPosEnd - nPosStart - 3);
                     }
                     else
                     {
