@@ -248,15 +248,15 @@ namespace AttendanceIndicator
             app.MainPage = tabs;
         }
 
-        private static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] stringToDecrypt,
-                                      PCLCrypto.SymmetricAlgorithm algNameString, int keysize, byte[] ivBuffer)
+        private static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToDecrypt,
+                                      PCLCrypto.SymmetricAlgorithm algorithm, int keysize, byte[] ivBuffer)
         {
             byte[] dataDecrypted = null;
             try
             {
                 var bufferToBeDecrypted = PCLCrypto.WinRTCrypto.CryptographicBuffer.
-                                        CreateFromByteArray(stringToDecrypt);
-                var symAlg = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString);
+                                        CreateFromByteArray(bufferToDecrypt);
+                var symAlg = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algorithm);
                 var cryptoKey = symAlg.CreateSymmetricKey(derivedKeyBuffer);
                 dataDecrypted = PCLCrypto.WinRTCrypto.CryptographicEngine.Decrypt(cryptoKey, bufferToBeDecrypted);
             }
@@ -268,12 +268,12 @@ namespace AttendanceIndicator
 
         public string Decrypt(string szInput)
         {
-            PCLCrypto.SymmetricAlgorithm sKey = PCLCrypto.SymmetricAlgorithm.AesEcb;
+            PCLCrypto.SymmetricAlgorithm algorithm = PCLCrypto.SymmetricAlgorithm.AesEcb;
             var bufferInput = new byte[szInput.Length / 2];
             for (int j = 0; j < szInput.Length / 2; j++)
             {
-                uint car1 = (uint)szInput[j * 2];
-                uint car2 = (uint)szInput[j * 2 + 1];
+                uint car1 = szInput[j * 2];
+                uint car2 = szInput[j * 2 + 1];
                 uint num = 0;
                 if (car1 >= 'A' && car1 <= 'F')
                 {
@@ -308,23 +308,23 @@ namespace AttendanceIndicator
             var sIVBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(
                                  "", Encoding.UTF8);
 
-            var encryptedbuffer = decryptDataBuffer(sKeyBuffer, bufferInput, sKey, sKeyBuffer.Length, sIVBuffer);
+            var decryptedBuffer = decryptDataBuffer(sKeyBuffer, bufferInput, algorithm, sKeyBuffer.Length, sIVBuffer);
 
-            if (encryptedbuffer == null)
+            if (decryptedBuffer == null)
             {
                 return null;
             }
 
-            return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(Encoding.UTF8, encryptedbuffer);
+            return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(Encoding.UTF8, decryptedBuffer);
         }
 
         private static byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, 
-                                       PCLCrypto.SymmetricAlgorithm algNameString, int keysize, byte[] ivBuffer)
+                                       PCLCrypto.SymmetricAlgorithm algorithm, int keysize, byte[] ivBuffer)
         {
             byte[] dataEncrypted = null;
             try
             {
-                var symAlg = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString);
+                var symAlg = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algorithm);
                 var cryptoKey = symAlg.CreateSymmetricKey(derivedKeyBuffer);
                 var encrBufferToBeEncrypted = PCLCrypto.WinRTCrypto.CryptographicBuffer.CreateFromByteArray(
                                                     bufferToEncrypt);
@@ -348,15 +348,14 @@ namespace AttendanceIndicator
                 var bufferOnClear = new byte[nLength];
                 for (j = 0; j < Data.Length; j++)
                 {
-                    uint v = Data[j];
-                    bufferOnClear[j] = (byte)v;
+                    bufferOnClear[j] = (byte)Data[j];
                 }
                 for (j = Data.Length; j < nLength; j++)
                 {
                     bufferOnClear[j] = 0;
                 }
 
-                PCLCrypto.SymmetricAlgorithm sKey = PCLCrypto.SymmetricAlgorithm.AesEcb;
+                PCLCrypto.SymmetricAlgorithm algorithm = PCLCrypto.SymmetricAlgorithm.AesEcb;
                 string szKey = "YOUR_32_CHARACTER_AES_KEY_HERE!!";
 
                 var sKeyBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(
@@ -364,7 +363,7 @@ namespace AttendanceIndicator
                 var sIVBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(
                                      "", Encoding.UTF8);
 
-                var encryptedbuffer = encryptDataBuffer(sKeyBuffer, bufferOnClear, sKey, sKeyBuffer.Length, sIVBuffer);
+                var encryptedbuffer = encryptDataBuffer(sKeyBuffer, bufferOnClear, algorithm, sKeyBuffer.Length, sIVBuffer);
 
                 foreach (int n in encryptedbuffer)
                 {
