@@ -24,7 +24,7 @@ namespace AttendanceIndicator
         public string m_szImage = "";
         public string m_szServer = "";
         public string m_szLastUser = "";
-        public string m_szID = "1.10";
+        public string m_szVersion = "1.10";
         public int m_nProject = 1;
         //Clock settings
         public string m_szUnit = "";

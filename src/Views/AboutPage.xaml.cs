@@ -17,7 +17,7 @@ namespace AttendanceIndicator.Views
             BrandPage();
             NavigationPage.SetHasNavigationBar(this, false);
             NavigationPage.SetHasBackButton(this, false);
-            lblVer.Text = App.mp.m_szID;         
+            lblVer.Text = App.mp.m_szVersion;         
         }
         public ImageSource LoadImage()
         { // loads company logo from its base64 text
