@@ -420,20 +420,20 @@ namespace AttendanceIndicator
                 string szReturnedRow = szResponse.Substring(nPos, nPosNext - nPos);
                 int nArrayPos = 0;
                 int nArrayPosNext = 0;
-                int nColumns2 = 0;
+                int nColumn = 0;
                 string[] szRow = new string[nColumns];
                 while ((nArrayPosNext = szReturnedRow.IndexOf(":::", nArrayPos)) != -1)
                 {
                     string szColumn = szReturnedRow.Substring(nArrayPos, nArrayPosNext - nArrayPos);
-                    szRow[nColumns2] = szColumn;
+                    szRow[nColumn] = szColumn;
                     nArrayPos = nArrayPosNext + 3;
-                    nColumns2++;
+                    nColumn++;
                 }
                 string szFinalColumn = szReturnedRow.Substring(nArrayPos,
                     szReturnedRow.Length - nArrayPos);
-                if (nColumns2 < szRow.Length)
+                if (nColumn < szRow.Length)
                 {
-                    szRow[nColumns2] = szFinalColumn;
+                    szRow[nColumn] = szFinalColumn;
                 }
                 if (nRows < szRows.Length)
                 {

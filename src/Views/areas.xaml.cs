@@ -68,14 +68,14 @@ namespace AttendanceIndicator.Views
 
                 // The list is rebuilt as a string with ";;;" after every name, e.g. A and B give
                 // "A;;;B;;;"; an empty list stores an empty string.
-                string temp = "";
+                string szAreas = "";
 
                 foreach (string s in App.mp.selectedAreas)
                 {
-                    temp += s + ";;;";
+                    szAreas += s + ";;;";
                 }
 
-                Application.Current.Properties["Areas"] = temp;
+                Application.Current.Properties["Areas"] = szAreas;
 
             }
 
@@ -118,7 +118,7 @@ namespace AttendanceIndicator.Views
                 szAreaRows = App.mp.getReturnedRows(szIn);
 
                 List<AreaDisplay> cData = new List<AreaDisplay>();
-                DataTemplate vt1 = new DataTemplate(typeof(CustomCell));
+                DataTemplate cellTemplate = new DataTemplate(typeof(CustomCell));
 
                 if (szAreaRows != null)
                 {
@@ -143,7 +143,7 @@ namespace AttendanceIndicator.Views
                     // The list is filled only when rows were parsed; a null reply or null rows
                     // leaves it empty.
                     cbAreas.ItemsSource = cData;
-                    cbAreas.ItemTemplate = vt1;
+                    cbAreas.ItemTemplate = cellTemplate;
                 }
             }
 

@@ -59,14 +59,14 @@ namespace AttendanceIndicator.Views
                 }
 
                 // Stored as "A;;;B;;;", the form App's constructor reads back.
-                string temp = "";
+                string szWorkGroups = "";
 
                 foreach (string s in App.mp.selectedWorkGroups)
                 {
-                    temp += s + ";;;";
+                    szWorkGroups += s + ";;;";
                 }
 
-                Application.Current.Properties["WorkGroups"] = temp;
+                Application.Current.Properties["WorkGroups"] = szWorkGroups;
             }
 
             public CustomCell()
@@ -108,7 +108,7 @@ namespace AttendanceIndicator.Views
                 szWorkGroupRows = App.mp.getReturnedRows(szIn);
 
                 List<WorkGroupDisplay> cData = new List<WorkGroupDisplay>();
-                DataTemplate vt1 = new DataTemplate(typeof(CustomCell));
+                DataTemplate cellTemplate = new DataTemplate(typeof(CustomCell));
 
                 if (szWorkGroupRows != null)
                 {
@@ -122,7 +122,7 @@ namespace AttendanceIndicator.Views
                     }
 
                     cbWorkGroups.ItemsSource = cData;
-                    cbWorkGroups.ItemTemplate = vt1;
+                    cbWorkGroups.ItemTemplate = cellTemplate;
                 }
             }
 
