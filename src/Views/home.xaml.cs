@@ -8,7 +8,7 @@ namespace AttendanceIndicator.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class home : ContentPage
     {
-        string[][] szAreaRows;
+        string[][] szPresentRows;
         /// <summary>
         /// Static handle so list cells, which have no reference to their page, can reach the rows
         /// and callbacks.
@@ -98,23 +98,23 @@ namespace AttendanceIndicator.Views
             {
                 // Each row is read as ID, name, notes and, for PRINELIN, department; a shorter row
                 // throws here.
-                szAreaRows = App.mp.getReturnedRows(szIn);
+                szPresentRows = App.mp.getReturnedRows(szIn);
                 var list = new List<AreaDisplay>();
 
                 var cellTemplate = new DataTemplate(typeof(CustomCell));
 
                 // A null row set leaves the list showing its previous contents.
-                if (szAreaRows != null)
+                if (szPresentRows != null)
                 {
-                    for (int i = 0; i < szAreaRows.Length; i++)
+                    for (int i = 0; i < szPresentRows.Length; i++)
                     {
                         AreaDisplay rec = new AreaDisplay();
-                        rec.Name = szAreaRows[i][1];
-                        rec.ID = szAreaRows[i][0];
-                        rec.Notes = szAreaRows[i][2];
+                        rec.Name = szPresentRows[i][1];
+                        rec.ID = szPresentRows[i][0];
+                        rec.Notes = szPresentRows[i][2];
                         if (App.mp.m_szName == "PRINELIN")
                         {
-                            rec.Department = szAreaRows[i][3];
+                            rec.Department = szPresentRows[i][3];
                         }
 
                         list.Add(rec);
@@ -135,17 +135,17 @@ namespace AttendanceIndicator.Views
         }
         private class CustomCell : ViewCell
         {
-            Label areaText, notesText, departmentText;
-            Button selectedText;
+            Label nameText, notesText, departmentText;
+            Button btnConfirmOut;
 
-            public void cbAreas_SelectionChanged(object sender, EventArgs e)
+            public void ConfirmOut_Tapped(object sender, EventArgs e)
             {
 
                 // Reads the page's rows through the static instance, so it relies on the most
-                // recent home constructed and on a refresh having filled szAreaRows.
-                for (int i = 0; i < home.ip.szAreaRows.Length; i++)
+                // recent home constructed and on a refresh having filled szPresentRows.
+                for (int i = 0; i < home.ip.szPresentRows.Length; i++)
                 {
-                    String[] cRow = home.ip.szAreaRows[i];
+                    String[] cRow = home.ip.szPresentRows[i];
                     // A row is matched by its ID, column 0, so only the person tapped is sent even
                     // when two people share a name.
                     if (cRow[0] == ((AreaDisplay)BindingContext).ID)
@@ -192,10 +192,10 @@ namespace AttendanceIndicator.Views
             }
             public CustomCell()
             {
-                areaText = new Label();
-                areaText.VerticalTextAlignment = TextAlignment.Center;
-                areaText.HorizontalTextAlignment = TextAlignment.Center;
-                areaText.SetBinding(Label.TextProperty, "Name");
+                nameText = new Label();
+                nameText.VerticalTextAlignment = TextAlignment.Center;
+                nameText.HorizontalTextAlignment = TextAlignment.Center;
+                nameText.SetBinding(Label.TextProperty, "Name");
 
                 departmentText = new Label();
                 departmentText.VerticalTextAlignment = TextAlignment.Center;
@@ -207,12 +207,12 @@ namespace AttendanceIndicator.Views
                 notesText.HorizontalTextAlignment = TextAlignment.Center;
                 notesText.SetBinding(Label.TextProperty, "Notes");
 
-                selectedText = new Button();
-                selectedText.FontSize = 10;
-                selectedText.Text = "Confirm Out";
-                selectedText.Clicked += cbAreas_SelectionChanged;
+                btnConfirmOut = new Button();
+                btnConfirmOut.FontSize = 10;
+                btnConfirmOut.Text = "Confirm Out";
+                btnConfirmOut.Clicked += ConfirmOut_Tapped;
                 // Binds IsPressed to Selected; the button's Clicked handler does not read it.
-                selectedText.SetBinding(Button.IsPressedProperty, "Selected");
+                btnConfirmOut.SetBinding(Button.IsPressedProperty, "Selected");
 
                 Grid cellGrid = new Grid();
                 RowDefinition rd = new RowDefinition();
@@ -228,10 +228,10 @@ namespace AttendanceIndicator.Views
                     cellGrid.ColumnDefinitions.Add(cd);
                     cellGrid.ColumnDefinitions.Add(cd);
                     
-                    cellGrid.Children.Add(areaText, 0, 0);
+                    cellGrid.Children.Add(nameText, 0, 0);
                     cellGrid.Children.Add(departmentText, 1, 0);
                     cellGrid.Children.Add(notesText, 2, 0);
-                    cellGrid.Children.Add(selectedText, 3, 0);
+                    cellGrid.Children.Add(btnConfirmOut, 3, 0);
                 }
                 else
                 {
@@ -239,9 +239,9 @@ namespace AttendanceIndicator.Views
                     cellGrid.ColumnDefinitions.Add(cd);
                     cellGrid.ColumnDefinitions.Add(cd);
 
-                    cellGrid.Children.Add(areaText, 0, 0);
+                    cellGrid.Children.Add(nameText, 0, 0);
                     cellGrid.Children.Add(notesText, 1, 0);
-                    cellGrid.Children.Add(selectedText, 2, 0);
+                    cellGrid.Children.Add(btnConfirmOut, 2, 0);
                 }
                 this.View = cellGrid;
 
